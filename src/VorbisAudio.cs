@@ -1,0 +1,106 @@
+using System;
+using System.Threading;
+using NAudio.Vorbis;
+using NAudio.Wave;
+
+namespace Ixnevia
+{
+	public class VorbisAudio	
+	{
+		private bool _playing = false; 
+		private WaveOut _waveOut = new WaveOut(); 
+		private int _currentVolume = 100;
+
+		public event Action<object> onStopped;
+		public event Action<object> onError;
+
+		public VorbisAudio()
+		{
+			_waveOut.PlaybackStopped += _waveOut_PlaybackStopped;
+		}
+
+		public void play(string file)
+		{
+			if (_playing)
+			{
+				stop();
+			}
+
+			ThreadPool.QueueUserWorkItem(
+				(_) =>
+				{
+					try
+					{
+						var audioFile = new VorbisWaveReader(file); 
+						_waveOut.Init(audioFile);
+						setVolume(_currentVolume);
+						_waveOut.Play();
+						_playing = true;
+					}
+					catch (Exception e)
+					{
+						FireErrorEvent(e.Message.ToString());
+					}
+				}
+			);
+		}
+
+		public void stop()
+		{
+			try
+			{
+				_waveOut.Stop();
+			}
+			catch (Exception e)
+			{
+				FireErrorEvent(e.Message.ToString());
+			}
+		}
+
+		public void setVolume(int volume)
+		{
+			_currentVolume = volume;
+			ThreadPool.QueueUserWorkItem(
+				(_) =>
+				{
+					try
+					{
+						float newVolume = (float)volume / 100;
+						_waveOut.Volume = newVolume;
+					}
+					catch (Exception e)
+					{
+						FireErrorEvent(e.Message.ToString());
+					}
+				}
+			);
+		}
+
+		private void FireErrorEvent(string reason)
+		{
+			if (onError != null)
+			{
+				ThreadPool.QueueUserWorkItem(
+					(_) =>
+					{
+						onError(reason);
+					}
+				);
+			}
+		}
+
+		private void _waveOut_PlaybackStopped(object sender, StoppedEventArgs e)
+		{
+			_playing = false;
+			if (onStopped != null)
+			{
+				ThreadPool.QueueUserWorkItem(
+					(_) =>
+					{
+						onStopped(null);
+					}
+				);
+			}
+		}
+	}
+}
