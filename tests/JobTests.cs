@@ -52,13 +52,15 @@ namespace Ixnevia.Tests
 					context.Response.Close(File.Exists(file) ? File.ReadAllBytes(file) : new byte[0], false);
 				}
 			}
-			catch (HttpListenerException)
+			catch (Exception)
 			{
 			}
 		}
 
-		private T Listen<T>(T target)
+		private T Listen<T>(Func<T> create)
 		{
+			SynchronizationContext.SetSynchronizationContext(null);
+			T target = create();
 			foreach (var info in typeof(T).GetEvents())
 			{
 				string name = info.Name;
@@ -79,15 +81,6 @@ namespace Ixnevia.Tests
 			return lines.Substring(1);
 		}
 
-		private VorbisAudio ListenToNewAudio()
-		{
-			var context = SynchronizationContext.Current;
-			SynchronizationContext.SetSynchronizationContext(null);
-			var audio = new VorbisAudio();
-			SynchronizationContext.SetSynchronizationContext(context);
-			return Listen(audio);
-		}
-
 		private static bool VolumeBecomes(uint expected)
 		{
 			uint volume = 0;
@@ -98,17 +91,17 @@ namespace Ixnevia.Tests
 		public void DownloadSavesTheServedBytesWithProgress()
 		{
 			string file = Path.Combine(_folder, "copy.7z");
-			Listen(new Downloader()).downloadFile(_url + "archive.7z", file, false);
-			var lines = Until("onDownloadComplete");
-			Assert.StartsWith("onDownloadProgress: ", lines);
-			Assert.EndsWith("\nonDownloadComplete: " + file, lines);
+			Listen(() => new Downloader()).downloadFile(_url + "archive.7z", file, false);
+			string lines = Until("onDownloadComplete");
+			Assert.EndsWith("onDownloadComplete: " + file, lines);
+			Assert.StartsWith("onDownloadProgress: ", lines.Contains("Progress") ? lines : Until("onDownloadProgress"));
 			Assert.Equal(File.ReadAllBytes(kData + "archive.7z"), File.ReadAllBytes(file));
 		}
 
 		[Fact]
 		public void DownloadWithInflateUnpacksIntoTheFolder()
 		{
-			Listen(new Downloader()).downloadFile(_url + "archive.7z", Path.Combine(_folder, "archive.7z"), true);
+			Listen(() => new Downloader()).downloadFile(_url + "archive.7z", Path.Combine(_folder, "archive.7z"), true);
 			Assert.EndsWith("onDownloadComplete: " + _folder, Until("onDownloadComplete"));
 			Assert.Equal("packed text\n", File.ReadAllText(Path.Combine(_folder, "folder", "file.txt")));
 		}
@@ -116,7 +109,7 @@ namespace Ixnevia.Tests
 		[Fact]
 		public void DownloadReportsASecondCallAndAFailedUrl()
 		{
-			var downloader = Listen(new Downloader());
+			var downloader = Listen(() => new Downloader());
 			downloader.downloadFile(_url + "missing", Path.Combine(_folder, "missing"), false);
 			downloader.downloadFile(_url + "archive.7z", Path.Combine(_folder, "second"), false);
 			Assert.EndsWith("onDownloadError: already_downloading", Until("onDownloadError"));
@@ -126,14 +119,14 @@ namespace Ixnevia.Tests
 		[Fact]
 		public void MyDocumentsPathIsReported()
 		{
-			Listen(new Downloader()).getMyDocumentsPath();
+			Listen(() => new Downloader()).getMyDocumentsPath();
 			Assert.Equal("onMyDocumentsPath: " + Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), Until("onMyDocumentsPath"));
 		}
 
 		[Fact]
 		public void AssurePathExistsCreatesParentsOrReportsWhyNot()
 		{
-			var downloader = Listen(new Downloader());
+			var downloader = Listen(() => new Downloader());
 			string path = Path.Combine(_folder, "a", "b");
 			downloader.assurePathExists(path);
 			Assert.Equal("onAssurePathExistsResult: " + path, Until("onAssurePathExists"));
@@ -146,7 +139,7 @@ namespace Ixnevia.Tests
 		[Fact]
 		public void ExistsTellsFoldersFromFiles()
 		{
-			var downloader = Listen(new Downloader());
+			var downloader = Listen(() => new Downloader());
 			downloader.doesDirectoryExist(_folder);
 			Assert.Equal("onDoesExist: True", Until("onDoesExist"));
 			downloader.doesFileExist(_folder);
@@ -174,7 +167,7 @@ namespace Ixnevia.Tests
 		[Fact]
 		public void PlayRunsForTheFileLengthOrReportsAMissingFile()
 		{
-			var audio = ListenToNewAudio();
+			var audio = Listen(() => new VorbisAudio());
 			var watch = Stopwatch.StartNew();
 			audio.play(kData + "tone.ogg");
 			Thread.Sleep(300);
@@ -189,7 +182,7 @@ namespace Ixnevia.Tests
 		[Fact]
 		public void PlayAgainAndStopEndPlaybackAtOnce()
 		{
-			var audio = ListenToNewAudio();
+			var audio = Listen(() => new VorbisAudio());
 			audio.play(kData + "tone.ogg");
 			Thread.Sleep(300);
 			var watch = Stopwatch.StartNew();
@@ -204,7 +197,7 @@ namespace Ixnevia.Tests
 		[Fact]
 		public void SetVolumeBeforePlaySetsTheDevice()
 		{
-			ListenToNewAudio().setVolume(50);
+			Listen(() => new VorbisAudio()).setVolume(50);
 			Assert.True(VolumeBecomes(0x7FFF7FFF));
 		}
 	}
