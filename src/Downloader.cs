@@ -162,7 +162,7 @@ namespace Ixnevia
 		private void webClient_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
 		{
 			_downloading = false;
-			if (onDownloadComplete != null)
+			if (onDownloadComplete != null || e.Error != null)
 			{
 				if (e.Error != null)
 				{
@@ -185,7 +185,10 @@ namespace Ixnevia
 					{
 						try
 						{
-							Nsis7zHandler.Extract(_localFile, Path.GetDirectoryName(_localFile));
+							if (!Nsis7zHandler.Extract(_localFile, Path.GetDirectoryName(_localFile)))
+							{
+								throw new IOException();
+							}
 							onDownloadComplete(Path.GetDirectoryName(_localFile));
 						}
 						catch (Exception inflateError)

@@ -10,6 +10,7 @@ namespace Ixnevia
 		private bool _playing = false; 
 		private WaveOut _waveOut = new WaveOut(); 
 		private int _currentVolume = 100;
+		private VorbisWaveReader _audioFile;
 
 		public event Action<object> onStopped;
 		public event Action<object> onError;
@@ -31,8 +32,9 @@ namespace Ixnevia
 				{
 					try
 					{
-						var audioFile = new VorbisWaveReader(file); 
-						_waveOut.Init(audioFile);
+						_audioFile?.Dispose();
+						_audioFile = new VorbisWaveReader(file); 
+						_waveOut.Init(_audioFile);
 						setVolume(_currentVolume);
 						_waveOut.Play();
 						_playing = true;
@@ -91,7 +93,7 @@ namespace Ixnevia
 
 		private void _waveOut_PlaybackStopped(object sender, StoppedEventArgs e)
 		{
-			_playing = false;
+			_playing = _waveOut.PlaybackState == PlaybackState.Playing;
 			if (onStopped != null)
 			{
 				ThreadPool.QueueUserWorkItem(

@@ -6,8 +6,6 @@
 #include <string.h>
 #include <time.h>
 
-#define kDone 0x01
-#define kPrepared 0x02
 #define kInQueue 0x10
 #define kWaveOutDone 0x3BD
 
@@ -41,7 +39,7 @@ static uint32_t _volume = 0xFFFFFFFF;
 
 static void giveBack(Device *device, Header *header)
 {
-	header->flags = (header->flags & ~kInQueue) | kDone;
+	header->flags &= ~kInQueue;
 	device->callback(device, kWaveOutDone, device->instance, header, 0);
 }
 
@@ -77,13 +75,11 @@ int waveOutOpen(Device **handle, uintptr_t deviceId, const uint8_t *format, void
 
 int waveOutPrepareHeader(Device *device, Header *header, uint32_t size)
 {
-	header->flags |= kPrepared;
 	return 0;
 }
 
 int waveOutUnprepareHeader(Device *device, Header *header, uint32_t size)
 {
-	header->flags &= ~kPrepared;
 	return 0;
 }
 
@@ -96,7 +92,7 @@ int waveOutWrite(Device *device, Header *header, uint32_t size)
 	clock_gettime(CLOCK_MONOTONIC, &now);
 	start = now.tv_sec * 1000000000LL + now.tv_nsec;
 	pthread_mutex_lock(&_lock);
-	header->flags = (header->flags & ~kDone) | kInQueue;
+	header->flags |= kInQueue;
 	header->next = device->queue;
 	device->queue = header;
 	device->end = (device->end > start ? device->end : start) + header->bufferLength * 1000000000LL / device->bytesPerSecond;

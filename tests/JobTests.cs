@@ -101,9 +101,12 @@ namespace Ixnevia.Tests
 		[Fact]
 		public void DownloadWithInflateUnpacksIntoTheFolder()
 		{
-			Listen(() => new Downloader()).downloadFile(_url + "archive.7z", Path.Combine(_folder, "archive.7z"), true);
+			var downloader = Listen(() => new Downloader());
+			downloader.downloadFile(_url + "archive.7z", Path.Combine(_folder, "archive.7z"), true);
 			Assert.EndsWith("onDownloadComplete: " + _folder, Until("onDownloadComplete"));
 			Assert.Equal("packed text\n", File.ReadAllText(Path.Combine(_folder, "folder", "file.txt")));
+			downloader.downloadFile(_url + "tone.ogg", Path.Combine(_folder, "tone.ogg"), true);
+			Assert.Contains("failed_to_inflate", Until("onDownloadError"));
 		}
 
 		[Fact]

@@ -35,5 +35,11 @@ namespace NAudio.Vorbis
 			Buffer.BlockCopy(samples, 0, buffer, offset, read * 4);
 			return read * 4;
 		}
+
+		protected override void Dispose(bool disposing)
+		{
+			_reader.Dispose();
+			base.Dispose(disposing);
+		}
 	}
 }
