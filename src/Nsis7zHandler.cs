@@ -41,25 +41,23 @@ namespace Ixnevia
 		public class stack
 		{
 			public IntPtr next;
-			[MarshalAs(UnmanagedType.ByValArray, SizeConst=Nsis7zHandler.kMaxPath)]
+			[MarshalAs(UnmanagedType.ByValArray, SizeConst=kMaxPath)]
 			public char[] text;
 		}
 
 		public static bool Extract(string i_FileName, string i_ToDirectory)
 		{
-			Nsis7zHandler.stack theStack = new Nsis7zHandler.stack();
+			stack theStack = new stack();
 			theStack.next = IntPtr.Zero;
-			theStack.text = new char[Nsis7zHandler.kMaxPath];
-			int counter;
-			for (counter = 0; counter < i_FileName.Length && counter<theStack.text.Length-1; counter++)
+			theStack.text = new char[kMaxPath];
+			for (int counter = 0; counter < i_FileName.Length && counter<theStack.text.Length-1; counter++)
 			{
 				theStack.text[counter] = i_FileName[counter];
 			}
 			
-			IntPtr intPtr = GlobalAlloc((uint)GlobalMemoryFlags.GPTR, (UIntPtr)Marshal.SizeOf(typeof(Nsis7zHandler.stack)));
-			Marshal.StructureToPtr(theStack, intPtr, false);
-			bool ret = Extract7z(IntPtr.Zero, 0, i_ToDirectory, ref intPtr, IntPtr.Zero);
-			return ret;
+			IntPtr stackPtr = GlobalAlloc((uint)GlobalMemoryFlags.GPTR, (UIntPtr)Marshal.SizeOf(typeof(stack)));
+			Marshal.StructureToPtr(theStack, stackPtr, false);
+			return Extract7z(IntPtr.Zero, 0, i_ToDirectory, ref stackPtr, IntPtr.Zero);
 		}
 	}
 }
