@@ -60,8 +60,7 @@ namespace Ixnevia
 
 		public void getMyDocumentsPath()
 		{
-			string path = System.Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-			FireMyDocumentsPath(path);
+			FireMyDocumentsPath(Environment.GetFolderPath(Environment.SpecialFolder.Personal));
 		}
 		public void assurePathExists(string path)
 		{

@@ -67,8 +67,7 @@ namespace Ixnevia
 				{
 					try
 					{
-						float newVolume = (float)volume / 100;
-						_waveOut.Volume = newVolume;
+						_waveOut.Volume = (float)volume / 100;
 					}
 					catch (Exception e)
 					{
